@@ -26,7 +26,7 @@ class send_data
     const string CCP_DATA_TRANSFER_NACK = "DT NOK";
     const string CCP_DATA_TRASNFER_WAIT = "DT WAIT";
     const string MORE_DATA_TO_FOLLOW_CMD = "DTM";
-    Form1 parent = null;
+    UpdateFirmware parent = null;
 
     /// <summary>
     /// Equals the ASCII length of each 10-character command: "App Update", "Go To Boot" and "Boot
@@ -46,7 +46,7 @@ class send_data
     private NativeOverlapped overlapRead;
     bool isUSB = false;
 
-   public send_data(Form1 parent)
+   public send_data(UpdateFirmware parent)
    {
        this.parent = parent;
    }

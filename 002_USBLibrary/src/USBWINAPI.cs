@@ -347,6 +347,25 @@ namespace USBLibrary
             return false;
         }
 
+        public unsafe bool unsafe_ReadFileEx(IntPtr hFile, ref byte[] lpBuffer, uint nNumberOfBytesToRead, [In] ref NativeOverlapped lpOverlapped, ReadFileCompletionDelegate lpCompletionRoutine)
+        {
+            try
+            {
+                Overlapped overlapped = new Overlapped();
+
+                // Packing with lpBuffer as user data pins the buffer, as in unsafe_WriteFileEx.
+                overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), lpBuffer);
+
+                bool Result = ReadFileEx(hFile, lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, lpCompletionRoutine);
+
+                return Result;
+            }
+            catch (Exception)
+            {
+            }
+            return false;
+        }
+
         public string GetLastErrorMessage()
         {
             try
