@@ -171,6 +171,7 @@ namespace USBLibrary
             while (value != 0)
             {
                 value = USB.unsafe_SetupDiEnumDeviceInterfaces(memberIndex);
+                if (value == 0) break;
                 USB.unsafe_SetupDiGetDeviceInterfaceDetail(ref requiredSize, 0);
                 USB.unsafe_SetupDiGetDeviceInterfaceDetailx(ref requiredSize, requiredSize);
                 if (useVendorID)
