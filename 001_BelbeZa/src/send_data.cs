@@ -79,8 +79,11 @@ class send_data
         if (!string.IsNullOrEmpty(IpAddress))
         {
             // On failure TryParse leaves ipaddress null, which sends the connect to the host-name
-            // branch.
-            IPAddress.TryParse(IpAddress, out ipaddress);
+            // branch. A serial number is all digits, which TryParse would also take as an address.
+            if (IpAddress.Contains("."))
+            {
+                IPAddress.TryParse(IpAddress, out ipaddress);
+            }
             if (ipaddress != null)
             {
                 client.Connect(ipaddress, 23);  //IP and Port
@@ -238,7 +241,7 @@ class send_data
                         newbyteArray[i] = boot_app_fw_update_cmd[i];
                     }
 
-                    for (int i = 0; i < fileStreamBytes.Length - BOOT_APP_CMD_LENGTH; i++)
+                    for (int i = 0; i < fileStreamBytes.Length; i++)
                     {
                         newbyteArray[i + BOOT_APP_CMD_LENGTH] = fileStreamBytes[i];
                     }
@@ -347,15 +350,15 @@ class send_data
 
                     while (totalBytesLength > 0)
                     {
-                        // A chunk is sent full when the remaining bytes plus the marker length
-                        // exceed the send length.
-                        if (totalBytesLength + MORE_DATA_TO_FOLLOW_CMD.Length > GetSendLength())
+                        // A chunk is sent full when the remaining bytes, plus the marker length
+                        // over TCP, exceed the send length.
+                        if (totalBytesLength + (isUSB ? 0 : MORE_DATA_TO_FOLLOW_CMD.Length) > GetSendLength())
                         {
                             if (isUSB == false)
                             {
                                 byte[] moreToFollowCmd = System.Text.Encoding.ASCII.GetBytes(MORE_DATA_TO_FOLLOW_CMD);  //"DTM", more to follow
 
-                                for (int x = 0; x < 2; x++)
+                                for (int x = 0; x < moreToFollowCmd.Length; x++)
                                 {
                                     writeBytes[x] = moreToFollowCmd[x];
                                 }
@@ -383,7 +386,7 @@ class send_data
                         }
                         else
                         {
-                            for (int x = 0; x < totalBytesLength-1; x++)
+                            for (int x = 0; x < totalBytesLength; x++)
                             {
                                 writeBytes[x] = newfileStreamBytes[i];
                                 i += 1;

@@ -97,7 +97,7 @@ namespace BelbeZa.Model
                     {
                         if (logFile != null)
                         {
-                            logFile.WriteLine(exp);
+                            logFile.WriteLine(logD);
                             logFile.Close();
                         }
                     }
