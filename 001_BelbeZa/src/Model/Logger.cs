@@ -24,7 +24,6 @@ namespace BelbeZa.Model
         {
             bool isLog = true;
 
-            isLog = false;
             if (isError)
             {
                 isLog = true;
@@ -51,7 +50,6 @@ namespace BelbeZa.Model
             bool isLog = true;
             string exp = string.Empty;
 
-            isLog = false;
             if (isError)
             {
                 isLog = true;
@@ -74,7 +72,6 @@ namespace BelbeZa.Model
         public static void LogMessageToFile(string exp, bool isError, string fileName = "FWUP.txt")
         {
             bool isLog = true;
-            isLog = false;
             if (isError)
             {
                 isLog = true;
