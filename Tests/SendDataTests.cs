@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BelbeZa.Model;
+using Xunit;
+
+namespace BelbeZa.Tests
+{
+    [Collection("Panel")]
+    public class SendDataTests
+    {
+        readonly PanelFixture panel;
+
+        public SendDataTests(PanelFixture panel)
+        {
+            this.panel = panel;
+        }
+
+        /// <summary>
+        /// Runs send_data as the window's backgroundWorker1 does and returns the status texts. A
+        /// run that ends in send_data's message box fails the test by timing out.
+        /// </summary>
+        static List<string> RunLzsh(string address, byte[] file)
+        {
+            var statuses = new List<string>();
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            using (var window = new UpdateFirmware())
+            {
+                window.backgroundWorker1.ProgressChanged += (sender, e) => statuses.Add((string)e.UserState);
+                Task run = Task.Run(() => new send_data(window).Run(address, ref file, "firmware.lzsh"));
+                Assert.True(run.Wait(TimeSpan.FromSeconds(60)), "send_data did not finish: " + string.Join(", ", statuses));
+            }
+            return statuses;
+        }
+
+        [Fact]
+        public void LzshOverTCPSendsTheWholeImage()
+        {
+            byte[] file = Upgrade.File(3000, 7);
+
+            List<string> statuses = RunLzsh("127.0.0.1", file);
+
+            Assert.Equal("Data chunk complete", statuses.Last());
+            Assert.Equal(file, panel.Image().Take(file.Length));
+        }
+
+        [Fact]
+        public void LzshOverUSBChunksWithoutTheMarker()
+        {
+            // 10 + 93 bytes leave 13 for the last chunk.
+            byte[] file = Upgrade.File(93, 8);
+
+            List<string> statuses = RunLzsh("", file);
+
+            Assert.Equal("Data chunk complete", statuses.Last());
+            Assert.Equal(file, panel.Image().Take(file.Length));
+        }
+
+        [Fact]
+        public void SerialNumberResolvesToTheLastFourHexDigits()
+        {
+            Assert.Equal("FACP-2345", new send_data(null).ResolveHostName("74565"));
+            Assert.Equal("FACP-2345", Communication.ResolveHostName("74565"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => Communication.ResolveHostName("4095"));
+        }
+    }
+}

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using BelbeZa.Model;
+using Xunit;
+
+namespace BelbeZa.Tests
+{
+    [Collection("Panel")]
+    public class TCPTests
+    {
+        readonly PanelFixture panel;
+
+        public TCPTests(PanelFixture panel)
+        {
+            this.panel = panel;
+        }
+
+        [Fact]
+        public void UpgradeSendsTheFileInZeroPaddedFrames()
+        {
+            byte[] file = Upgrade.File(5003, 2);
+
+            var upgrade = new Upgrade(new TCP(), "127.0.0.1", file);
+
+            Assert.Equal("Success: Completed Successfully", upgrade.Result());
+            byte[] image = panel.Image();
+            Assert.Equal(file, image.Take(file.Length));
+            Assert.All(image.Skip(file.Length), b => Assert.Equal(0, b));
+            Assert.True(SpinWait.SpinUntil(() => upgrade.Progress.Any(p => p > 50), 5000));
+        }
+
+        [Fact]
+        public void BadAddressEndsInAnErrorMessage()
+        {
+            var upgrade = new Upgrade(new TCP(), "abc", Upgrade.File(600, 3));
+
+            Assert.Equal("Error: Unable to connect to panel", upgrade.Result());
+        }
+
+        [Fact]
+        public void CancelStopsTheTransferAsUserAborted()
+        {
+            UpdateFirmware.Delay = 100;
+            try
+            {
+                var upgrade = new Upgrade(new TCP(), "127.0.0.1", Upgrade.File(5000, 4));
+                Thread.Sleep(600);
+                upgrade.Communication.CancellOperation();
+
+                Assert.Equal("Error: User Aborted", upgrade.Result());
+                Assert.StartsWith("Error: ", upgrade.Result());
+                Assert.True(panel.Image().Length < 5000);
+            }
+            finally
+            {
+                UpdateFirmware.Delay = 0;
+            }
+        }
+
+        [Fact]
+        public void DelayPausesBeforeEachPacket()
+        {
+            UpdateFirmware.Delay = 100;
+            try
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                // 10 + 1000 bytes make four packets.
+                var upgrade = new Upgrade(new TCP(), "127.0.0.1", Upgrade.File(1000, 5));
+
+                Assert.Equal("Success: Completed Successfully", upgrade.Result());
+                Assert.True(watch.ElapsedMilliseconds >= 400, watch.ElapsedMilliseconds + " ms");
+            }
+            finally
+            {
+                UpdateFirmware.Delay = 0;
+            }
+        }
+
+        [Fact]
+        public void PacketsAreDTMAnd253BytesThenTheRestPaddedTo256()
+        {
+            var tcp = new TCP();
+            tcp.Data = Upgrade.File(600, 6).ToList();
+            string error;
+
+            List<byte[]> packets = tcp.ParseFirmwareUpgardePackets(out error);
+
+            Assert.Equal(new[] { 256, 256, 94 }, packets.Select(p => p.Length));
+            Assert.All(packets.Take(2), p => Assert.Equal("DTM", Encoding.ASCII.GetString(p, 0, 3)));
+            Assert.Equal(tcp.Data, packets.Take(2).SelectMany(p => p.Skip(3)).Concat(packets[2]));
+            Assert.True(tcp.ConnectToPanel("127.0.0.1", out error));
+            var frame = new List<byte> { 0x01, 0x00 };
+            tcp.SendData(frame);
+            Assert.Equal(256, frame.Count);
+            Assert.Contains("DT OK", Encoding.ASCII.GetString(tcp.ReceiveData().ToArray()));
+            tcp.DisconnectPanel();
+        }
+    }
+}
