@@ -182,12 +182,11 @@ int CloseHandle(void *handle)
     struct device *device = as_device(handle);
     struct event *event = handle;
 
+    /* The memory is kept, so a call that another thread makes with the closed handle fails. */
     if (device) {
         device->magic = 0;
-        free(device);
     } else if (event && handle != (void *)-1 && event->magic == EVENT_MAGIC) {
         event->magic = 0;
-        free(event);
     } else {
         return fail(ERROR_INVALID_HANDLE);
     }
