@@ -25,7 +25,6 @@
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
-#define WAIT_OBJECT_0 0
 #define WAIT_IO_COMPLETION 0xC0
 #define WAIT_TIMEOUT 0x102
 
@@ -56,8 +55,6 @@ struct device {
 
 struct event {
     int magic;
-    int manualReset;
-    int signaled;
 };
 
 typedef void (*completion_routine)(uint32_t errorCode, uint32_t bytes, void *overlapped);
@@ -262,22 +259,14 @@ void *CreateEvent(void *eventAttributes, int manualReset, int initialState, cons
 {
     struct event *event = calloc(1, sizeof *event);
     event->magic = EVENT_MAGIC;
-    event->manualReset = manualReset;
-    event->signaled = initialState;
     return event;
 }
 
+/* Nothing here signals an event: the wait ends with the completion routines or the time-out. */
 uint32_t WaitForSingleObjectEx(void *handle, uint32_t milliseconds, int alertable)
 {
-    struct event *event = handle;
-
     if (alertable && run_completions())
         return WAIT_IO_COMPLETION;
-    if (event && handle != (void *)-1 && event->magic == EVENT_MAGIC && event->signaled) {
-        if (!event->manualReset)
-            event->signaled = 0;
-        return WAIT_OBJECT_0;
-    }
     usleep(milliseconds * 1000);
     return WAIT_TIMEOUT;
 }
