@@ -1,6 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace BelbeZa.Tests
@@ -42,6 +47,37 @@ namespace BelbeZa.Tests
         {
             server.Kill();
             File.Delete(ImagePath);
+        }
+    }
+
+    /// <summary>
+    /// A panel on 127.0.0.2:23 for one connection: it greets with "CCP CONNECTED", answers each
+    /// frame with the next of its answers, and resets the connection at the frame after them.
+    /// </summary>
+    public class ScriptedPanel : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 23);
+
+        public ScriptedPanel(params string[] answers)
+        {
+            listener.Start();
+            Task.Run(() =>
+            {
+                Socket peer = listener.AcceptSocket();
+                var frame = new byte[256];
+                foreach (string answer in new[] { "CCP CONNECTED" }.Concat(answers))
+                {
+                    peer.Send(Encoding.ASCII.GetBytes(answer));
+                    peer.Receive(frame);
+                }
+                peer.LingerState = new LingerOption(true, 0);
+                peer.Close();
+            });
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
         }
     }
 

@@ -63,7 +63,7 @@ namespace BelbeZa.Tests
         {
             Assert.Equal("FACP-2345", new send_data(null).ResolveHostName("74565"));
             Assert.Equal("FACP-2345", Communication.ResolveHostName("74565"));
-            Assert.Throws<ArgumentOutOfRangeException>(() => Communication.ResolveHostName("4095"));
+            Assert.Equal("FACP-0FFF", Communication.ResolveHostName("4095"));
         }
     }
 }

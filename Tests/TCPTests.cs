@@ -51,12 +51,30 @@ namespace BelbeZa.Tests
                 upgrade.Communication.CancellOperation();
 
                 Assert.Equal("Error: User Aborted", upgrade.Result());
-                Assert.StartsWith("Error: ", upgrade.Result());
                 Assert.True(panel.Image().Length < 5000);
+
+                // Once the worker has ended, the next upgrade on the same instance runs, and its
+                // result is the next one.
+                UpdateFirmware.Delay = 0;
+                Thread.Sleep(500);
+                upgrade.Communication.UpgardeFirmware("127.0.0.1", 7, Upgrade.File(600, 4).ToList());
+                Assert.Equal("Success: Completed Successfully", upgrade.Result());
             }
             finally
             {
                 UpdateFirmware.Delay = 0;
+            }
+        }
+
+        [Fact]
+        public void ConnectionDroppedAtTheLastPacketIsAFailure()
+        {
+            // 10 + 300 bytes make two packets; the panel acknowledges the first, then drops.
+            using (new ScriptedPanel("DT OK", "Boot Ready", "DT OK"))
+            {
+                var upgrade = new Upgrade(new TCP(), "127.0.0.2", Upgrade.File(300, 9));
+
+                Assert.Equal("Error: Failed to complete the operation", upgrade.Result());
             }
         }
 

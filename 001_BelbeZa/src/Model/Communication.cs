@@ -71,9 +71,8 @@ namespace BelbeZa.Model
         string HostName = string.Empty;
         int ThreadID = -1;
         /// <summary>
-        /// IsInProgress is true only while Bw_DoWork runs. IsCancelled is set only by
-        /// CancellOperation, and nothing here sets it back to false, so an instance stays cancelled
-        /// after one abort.
+        /// IsInProgress is true only while Bw_DoWork runs. IsCancelled is set by CancellOperation
+        /// and cleared when the next upgrade starts.
         /// </summary>
         public bool IsInProgress;
         public bool IsCancelled;
@@ -103,12 +102,13 @@ namespace BelbeZa.Model
             this.Data.InsertRange(0,GetCommandBytes(BOOT_APP_APPLICATION_FW_UPDATE_CMD));
             this.HostName = hostName;
             this.ThreadID = threadID;
+            this.IsCancelled = false;
             bw.RunWorkerAsync();
         }
 
         /// <summary>
         /// The flag is seen by the send loop before the next packet. The panel is disconnected at
-        /// once and "User Aborted" is reported as an Error.
+        /// once and "User Aborted" is reported as an Error, here only, not again by the worker.
         /// </summary>
         public void CancellOperation()
         {
@@ -138,7 +138,8 @@ namespace BelbeZa.Model
 
         /// <summary>
         /// Order: parse packets, connect, enter boot mode, then send every packet. Whatever the
-        /// path, the finally block reports exactly once and disconnects.
+        /// path, the finally block reports once, unless CancellOperation already has, and
+        /// disconnects.
         /// </summary>
         void Bw_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -190,12 +191,6 @@ namespace BelbeZa.Model
                                                 progress = 99;
                                             }
                                             bw.ReportProgress(progress);
-                                            // Set before the last packet is sent. The catch block
-                                            // reports success whenever this is already true.
-                                            if (i == (count - 1) && (!this.IsCancelled && !isError))
-                                            {
-                                                isCompleted = true;// reached the last packet and still no error so try to mark as complete
-                                            }
                                             // Status text depends only on the packet index:
                                             // packets 0 and 1 say erase, packet 2 says update,
                                             // later ones say "...".
@@ -244,6 +239,13 @@ namespace BelbeZa.Model
                                                 }
                                             }
                                             #endregion
+                                            // Set once the last packet is sent and, over TCP,
+                                            // acknowledged. The catch block reports success
+                                            // whenever this is already true.
+                                            if (i == (count - 1) && (!this.IsCancelled && !isError))
+                                            {
+                                                isCompleted = true;// reached the last packet and still no error so try to mark as complete
+                                            }
                                         }
                                         if (!this.IsCancelled && !isError)
                                         {
@@ -291,7 +293,7 @@ namespace BelbeZa.Model
                 {
                     msg = "Failed to complete the operation";
                 }
-                if (FrimwareUpgradeCompleted != null)
+                if (FrimwareUpgradeCompleted != null && !IsCancelled)
                 {
                     // Raised directly on the worker thread, unlike progress, so UI handlers must
                     // marshal to the form themselves.
@@ -309,12 +311,12 @@ namespace BelbeZa.Model
 
         /// <summary>
         /// The serial number is parsed as decimal and the last four uppercase hex digits are kept:
-        /// "74565" gives 0x12345, so "FACP-2345". Values below 4096 give fewer than four digits and
-        /// Substring throws; non-numeric input throws FormatException.
+        /// "74565" gives 0x12345, so "FACP-2345". Values below 4096 are padded with zeros, so
+        /// "4095" gives "FACP-0FFF"; non-numeric input throws FormatException.
         /// </summary>
         public static string ResolveHostName(string serialNumber)
         {
-            string tmp = Convert.ToInt32(serialNumber).ToString("X");
+            string tmp = Convert.ToInt32(serialNumber).ToString("X4");
             return "FACP-" + tmp.Substring(tmp.Length - 4);
         }
 
