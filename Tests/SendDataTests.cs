@@ -43,7 +43,18 @@ namespace BelbeZa.Tests
             List<string> statuses = RunLzsh("127.0.0.1", file);
 
             Assert.Equal("Data chunk complete", statuses.Last());
-            Assert.Equal(file, panel.Image().Take(file.Length));
+            Assert.Equal(file, panel.Image());
+        }
+
+        [Fact]
+        public void LzshStopsWhenThePanelIsNotBootReady()
+        {
+            using (new ScriptedPanel("DT OK", "DT NOK"))
+            {
+                List<string> statuses = RunLzsh("127.0.0.2", Upgrade.File(300, 10));
+
+                Assert.Equal("CCP Not responding", statuses.Last());
+            }
         }
 
         [Fact]
@@ -55,7 +66,7 @@ namespace BelbeZa.Tests
             List<string> statuses = RunLzsh("", file);
 
             Assert.Equal("Data chunk complete", statuses.Last());
-            Assert.Equal(file, panel.Image().Take(file.Length));
+            Assert.Equal(file, panel.Image());
         }
 
         [Fact]
@@ -63,6 +74,7 @@ namespace BelbeZa.Tests
         {
             Assert.Equal("FACP-2345", new send_data(null).ResolveHostName("74565"));
             Assert.Equal("FACP-2345", Communication.ResolveHostName("74565"));
+            Assert.Equal("FACP-0FFF", new send_data(null).ResolveHostName("4095"));
             Assert.Equal("FACP-0FFF", Communication.ResolveHostName("4095"));
         }
     }

@@ -55,9 +55,9 @@ class send_data
     {
         
         // The serial number is parsed as decimal and its last four hex digits are kept. For
-        // example, 70000 becomes 0x11170 and then "FACP-1170". Values below 4096 give fewer than
-        // four digits, and Substring throws.
-        string hexMAC = ((int)Convert.ToInt32(serialNumber)).ToString("X");
+        // example, 70000 becomes 0x11170 and then "FACP-1170". Values below 4096 are padded with
+        // zeros, so 291 becomes "FACP-0123".
+        string hexMAC = ((int)Convert.ToInt32(serialNumber)).ToString("X4");
         
         return "FACP-" + hexMAC.Substring(hexMAC.Length - 4);
     }
@@ -133,7 +133,7 @@ class send_data
     {
         byte[] data = new byte[128];
         
-        // worked is only ever set here, never cleared, so each caller passes its own flag.
+        worked = false;
         if (isUSB)
         {
            
@@ -185,12 +185,14 @@ class send_data
 
     private void Disconnect()
     {
-        // Only the TCP client is closed, and repeat calls do nothing once it is closed.
+        // The TCP client or the USB device is closed, and repeat calls do nothing once it is closed.
         if (client != null)
         {
             if (client.Connected)
                 client.Close();
         }
+        if (dev != null && dev.Connected)
+            dev.Disconnect();
     }
 
 
@@ -312,7 +314,7 @@ class send_data
                 BackgroundWorkerUpdateUIControls(20, "CCP Panel Data Transfer");  //recieved a positive ACK back
 
                 byte[] app_Boot_Command = null;
-                if (client != null)
+                if (isUSB == false)
                 {
                     byte[] main_to_boot_cmd = System.Text.Encoding.ASCII.GetBytes(MAIN_APP_GO_TO_BOOT_CMD);
                     byte[] poll_panel_for_response = System.Text.Encoding.ASCII.GetBytes(CCP_POLL_PANEL_FOR_RESPONSE);
@@ -386,6 +388,7 @@ class send_data
                         }
                         else
                         {
+                            Array.Resize<byte>(ref writeBytes, (int)totalBytesLength);
                             for (int x = 0; x < totalBytesLength; x++)
                             {
                                 writeBytes[x] = newfileStreamBytes[i];
@@ -394,8 +397,8 @@ class send_data
                             totalBytesLength = 0;
                         }
 
-                        // writeBytes is reused and never cleared. It is always sent at full send
-                        // length, including the last chunk.
+                        // writeBytes is reused for every full chunk. The last chunk is cut to the
+                        // bytes that remain.
                         WriteToStream(writeBytes);
                         readBytes = ReadFromStream(ref worked);
                         if (!worked)
@@ -421,6 +424,14 @@ class send_data
                         }
                     }
                 }
+                else
+                {
+                    return false;
+                }
+            }
+            else
+            {
+                return false;
             }
         }
         catch (System.Exception ex)
