@@ -158,15 +158,15 @@ namespace BelbeZa.Model
         }
 
         /// <summary>
-        /// One Read call, up to 129 bytes. The list returned is always 129 long, with unread bytes
-        /// left zero; these decode as NUL characters, so replies are matched with Contains.
+        /// One Read call, up to 129 bytes. The list returned holds the bytes read, none when the
+        /// panel has closed the connection; replies are matched with Contains.
         /// </summary>
         public override List<byte> ReceiveData()
         {
             byte[] Response = new byte[MAX_RECEIVE_DATA_LENGTH];
-            DataStream.Read(Response, 0, Response.Length);
+            int read = DataStream.Read(Response, 0, Response.Length);
             Logger.LogMessageToFile("RECV Data##= ", Response, false  );
-            return Response.ToList();
+            return Response.Take(read).ToList();
         }
         /// <summary>
         /// Zeros are added to the caller's list in place until it holds 256 bytes. Longer lists are
