@@ -10,6 +10,7 @@ namespace BelbeZa.Tests
     public class USBTests
     {
         const string PanelPath = @"\\?\hid#vid_045b&pid_2013#7&2b3c4d5e&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
+        const string OtherPath = @"\\?\hid#vid_1234&pid_0001#7&1a2b3c4d&0&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
         readonly PanelFixture panel;
 
         public USBTests(PanelFixture panel)
@@ -26,6 +27,12 @@ namespace BelbeZa.Tests
             List<string> all = devices.getDevices(false);
             Assert.Equal(2, all.Distinct().Count());
             Assert.Equal(2, all.Count);
+            devices.Disconnect();
+
+            // A device that does not open leaves no handle behind, so the panel opens next.
+            devices = new USBDevices("_045b", "_2013#", OtherPath, error => { });
+            devices.Connect("");
+            Assert.Equal(17u, devices.GetOutputReportByteLength());
             devices.Disconnect();
         }
 

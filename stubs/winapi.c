@@ -8,6 +8,7 @@
  * program is made for. Mono keeps errno as the last Win32 error of a SetLastError import. */
 #define _GNU_SOURCE
 #include <errno.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -45,6 +46,10 @@ struct device_interface_data {
 struct device_interface_detail_data {
     int cbSize;
     char devicePath[256];
+};
+
+struct device_info_set {
+    struct device_info_set *next;
 };
 
 struct device {
@@ -87,6 +92,22 @@ static struct device *as_device(void *handle)
     return device && handle != (void *)-1 && device->magic == DEVICE_MAGIC ? device : NULL;
 }
 
+/* The live device information sets. A handle is looked up here, never read through, since it
+ * may be any value. */
+static struct device_info_set *sets;
+static pthread_mutex_t setsLock = PTHREAD_MUTEX_INITIALIZER;
+
+static struct device_info_set *as_set(void *handle)
+{
+    struct device_info_set *set;
+
+    pthread_mutex_lock(&setsLock);
+    for (set = sets; set && set != handle; set = set->next)
+        ;
+    pthread_mutex_unlock(&setsLock);
+    return set;
+}
+
 static void queue_completion(completion_routine routine, uint32_t bytes, const void *overlapped)
 {
     struct completion *completion = &queued[queuedCount++ % 16];
@@ -123,15 +144,41 @@ void HidD_GetHidGuid(unsigned char *guid)
     succeed();
 }
 
-int SetupDiGetClassDevs(const unsigned char *guid, int *enumerator, int *hwndParent, int flags)
+/* A device information set is a heap object, as on Windows, so its handle is a full pointer. */
+void *SetupDiGetClassDevs(const unsigned char *guid, int *enumerator, int *hwndParent, int flags)
 {
+    struct device_info_set *set = malloc(sizeof *set);
+
+    pthread_mutex_lock(&setsLock);
+    set->next = sets;
+    sets = set;
+    pthread_mutex_unlock(&setsLock);
     succeed();
-    return 1;
+    return set;
 }
 
-int SetupDiEnumDeviceInterfaces(int deviceInfoSet, int deviceInfoData, const unsigned char *guid, int memberIndex,
+int SetupDiDestroyDeviceInfoList(void *deviceInfoSet)
+{
+    struct device_info_set **link, *set;
+
+    pthread_mutex_lock(&setsLock);
+    for (link = &sets; *link && *link != deviceInfoSet; link = &(*link)->next)
+        ;
+    set = *link;
+    if (set)
+        *link = set->next;
+    pthread_mutex_unlock(&setsLock);
+    if (!set)
+        return fail(ERROR_INVALID_HANDLE);
+    free(set);
+    return succeed();
+}
+
+int SetupDiEnumDeviceInterfaces(void *deviceInfoSet, int deviceInfoData, const unsigned char *guid, int memberIndex,
                                 struct device_interface_data *data)
 {
+    if (!as_set(deviceInfoSet))
+        return fail(ERROR_INVALID_HANDLE);
     if (memberIndex < 0 || memberIndex >= INTERFACE_COUNT)
         return fail(ERROR_NO_MORE_ITEMS);
     memcpy(data->guid, guid, sizeof data->guid);
@@ -140,13 +187,15 @@ int SetupDiEnumDeviceInterfaces(int deviceInfoSet, int deviceInfoData, const uns
     return succeed();
 }
 
-int SetupDiGetDeviceInterfaceDetail(int deviceInfoSet, struct device_interface_data *data,
+int SetupDiGetDeviceInterfaceDetail(void *deviceInfoSet, struct device_interface_data *data,
                                     struct device_interface_detail_data *detail, int detailSize, int *requiredSize,
                                     void *deviceInfoData)
 {
     const char *path;
     int size;
 
+    if (!as_set(deviceInfoSet))
+        return fail(ERROR_INVALID_HANDLE);
     if (data->reserved < 1 || data->reserved > INTERFACE_COUNT)
         return fail(ERROR_NO_MORE_ITEMS);
     path = interfaces[data->reserved - 1];
@@ -246,6 +295,8 @@ int HidD_GetPreparsedData(void *handle, int *preparsedData)
 
 int HidP_GetCaps(int preparsedData, uint16_t *caps)
 {
+    if (preparsedData != 1)
+        return (int)0xC0110001; /* HIDP_STATUS_INVALID_PREPARSED_DATA */
     memset(caps, 0, 32 * sizeof *caps);
     caps[0] = 1;             /* Usage */
     caps[1] = 0xff00;        /* UsagePage, vendor defined */

@@ -161,7 +161,7 @@ namespace USBLibrary
             int requiredSize = 0;
             devicePath = string.Empty;
             USB.unsafe_HidD_GetHidGuid();
-            int c = USB.unsafe_SetupDiGetClassDevs();
+            IntPtr c = USB.unsafe_SetupDiGetClassDevs();
             memberIndex = 0;
             requiredSize = 0;
             value = 1;
@@ -247,7 +247,7 @@ namespace USBLibrary
             deviceCount = 0;
             devicePath = string.Empty;
             USB.unsafe_HidD_GetHidGuid();
-            int c = USB.unsafe_SetupDiGetClassDevs();
+            IntPtr c = USB.unsafe_SetupDiGetClassDevs();
             lastResult = -1;
             memberIndex = 0;
             requiredSize = 0;
@@ -286,7 +286,7 @@ namespace USBLibrary
                     // printed, and connecting continues regardless.
                     System.ComponentModel.Win32Exception w32ex = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
                     string errorCode = w32ex.Message;
-                    if (errorCode != "The operation completed successfully" && !string.IsNullOrEmpty(errorCode))
+                    if (w32ex.NativeErrorCode != 0 && !string.IsNullOrEmpty(errorCode))
                     {
                         Console.WriteLine(errorCode);
                     }

@@ -93,16 +93,19 @@ namespace USBLibrary
         private static extern void HidD_GetHidGuid(ref GUID lpHidGuid);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern unsafe int SetupDiGetClassDevs(ref GUID lpHidGuid, int* Enumerator, int* hwndParent, int Flags);
+        private static extern unsafe IntPtr SetupDiGetClassDevs(ref GUID lpHidGuid, int* Enumerator, int* hwndParent, int Flags);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern int SetupDiEnumDeviceInterfaces(Int32 DeviceInfoSet, Int32 DeviceInfoData, ref GUID lpHidGuid, Int32 MemberIndex, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData);
+        private static extern int SetupDiEnumDeviceInterfaces(IntPtr DeviceInfoSet, Int32 DeviceInfoData, ref GUID lpHidGuid, Int32 MemberIndex, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern unsafe int SetupDiGetDeviceInterfaceDetail(Int32 DeviceInfoSet, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData, int* aPtr, int detailSize, ref Int32 requiredSize, int* bPtr);
+        private static extern unsafe int SetupDiGetDeviceInterfaceDetail(IntPtr DeviceInfoSet, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData, int* aPtr, int detailSize, ref Int32 requiredSize, int* bPtr);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern unsafe int SetupDiGetDeviceInterfaceDetail(Int32 DeviceInfoSet, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData, ref SP_DEVICE_INTERFACE_DETAIL_DATA myPSP_DEVICE_INTERFACE_DETAIL_DATA, int detailSize, ref Int32 requiredSize, int* bPtr);
+        private static extern unsafe int SetupDiGetDeviceInterfaceDetail(IntPtr DeviceInfoSet, ref SP_DEVICE_INTERFACE_DATA lpDeviceInterfaceData, ref SP_DEVICE_INTERFACE_DETAIL_DATA myPSP_DEVICE_INTERFACE_DETAIL_DATA, int detailSize, ref Int32 requiredSize, int* bPtr);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern int SetupDiDestroyDeviceInfoList(IntPtr DeviceInfoSet);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr CreateFile(string lpFileName, UInt32 dwDesiredAccess, UInt32 dwShareMode, UInt32 lpSecurityAttributes, UInt32 dwCreationDisposition, UInt32 dwFlagsAndAttributes, UInt32 hTemplateFile);
@@ -144,9 +147,16 @@ namespace USBLibrary
         /// </summary>
         public IntPtr HidHandle = IntPtr.Zero;
 
+        /// <summary>
+        /// The overlapped packed by the last write and by the last read. Each keeps its buffer
+        /// pinned until the next write or read frees it; by then the caller has waited for it.
+        /// </summary>
+        private unsafe NativeOverlapped* packedWrite = null;
+        private unsafe NativeOverlapped* packedRead = null;
+
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern unsafe bool ReadFile(IntPtr hFile, out byte[] lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, NativeOverlapped* lpOverlapped);
+        private static extern unsafe bool ReadFile(IntPtr hFile, [Out] byte[] lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, NativeOverlapped* lpOverlapped);
 
         [DllImport("Kernel32.dll")]
         private static extern bool ReadFileEx(IntPtr hFile, [Out] byte[] lpBuffer, uint nNumberOfBytesToRead, [In] ref NativeOverlapped lpOverlapped, ReadFileCompletionDelegate lpCompletionRoutine);
@@ -222,13 +232,18 @@ namespace USBLibrary
         private IntPtr hDevInfo = new IntPtr(-1);
         private GUID MYGUID = new GUID();
 
-        public unsafe int unsafe_SetupDiGetClassDevs()
+        public unsafe IntPtr unsafe_SetupDiGetClassDevs()
         {
+            // The set of the previous call is destroyed before a new one replaces it.
+            if (hDevInfo != new IntPtr(-1))
+            {
+                SetupDiDestroyDeviceInfoList(hDevInfo);
+            }
             // MYGUID must already hold the HID class GUID from unsafe_HidD_GetHidGuid. The flags
             // limit the set to devices present now that expose that interface class.
-            hDevInfo = new IntPtr(SetupDiGetClassDevs(ref MYGUID, null, null, (DIGCF_PRESENT | DIGCF_INTERFACEDEVICE)));
+            hDevInfo = SetupDiGetClassDevs(ref MYGUID, null, null, (DIGCF_PRESENT | DIGCF_INTERFACEDEVICE));
 
-            return (int)hDevInfo;
+            return hDevInfo;
         }
 
         private SP_DEVICE_INTERFACE_DATA mySP_DEVICE_INTERFACE_DATA;
@@ -242,7 +257,7 @@ namespace USBLibrary
                 // SetupAPI rejects the call unless cbSize equals the marshalled structure size.
                 mySP_DEVICE_INTERFACE_DATA.cbSize = (int)Marshal.SizeOf(mySP_DEVICE_INTERFACE_DATA);
 
-                int result = SetupDiEnumDeviceInterfaces((int)hDevInfo, 0, ref MYGUID, memberIndex, ref mySP_DEVICE_INTERFACE_DATA);
+                int result = SetupDiEnumDeviceInterfaces(hDevInfo, 0, ref MYGUID, memberIndex, ref mySP_DEVICE_INTERFACE_DATA);
                 return result;
             }
             catch (Exception)
@@ -258,7 +273,7 @@ namespace USBLibrary
             {
                 // With a null buffer and size 0 this is the sizing call: it fails by design and
                 // only fills RequiredSize for the next call.
-                int Result = SetupDiGetDeviceInterfaceDetail((int)hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, null, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
+                int Result = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, null, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
                 return Result;
             }
             catch (Exception)
@@ -280,11 +295,11 @@ namespace USBLibrary
                 // ANSI form in a 32-bit process.
                 myPSP_DEVICE_INTERFACE_DETAIL_DATA.cbSize = 8;
 
-                int result = SetupDiGetDeviceInterfaceDetail((int)hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, ref myPSP_DEVICE_INTERFACE_DETAIL_DATA, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
+                int result = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, ref myPSP_DEVICE_INTERFACE_DETAIL_DATA, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
                 if (result == 0)
                 {
                     myPSP_DEVICE_INTERFACE_DETAIL_DATA.cbSize = 5;
-                    result = SetupDiGetDeviceInterfaceDetail((int)hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, ref myPSP_DEVICE_INTERFACE_DETAIL_DATA, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
+                    result = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, ref myPSP_DEVICE_INTERFACE_DETAIL_DATA, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
                 }
                 // The path is copied only when one came back, so after a failed call
                 // DevicePathName still holds the previous interface's path.
@@ -309,6 +324,11 @@ namespace USBLibrary
                 // FILE_FLAG_OVERLAPPED is required for ReadFileEx and WriteFileEx. The share flags
                 // let other handles to the device stay open.
                 HidHandle = CreateFile(deviceName, (GENERIC_READ | GENERIC_WRITE), (FILE_SHARE_READ | FILE_SHARE_WRITE), 0, OPEN_EXISTING, FILE_FLAG_OVERLAPPED, 0);
+                // INVALID_HANDLE_VALUE means nothing was opened, so a later call tries again.
+                if (HidHandle == new IntPtr(-1))
+                {
+                    HidHandle = IntPtr.Zero;
+                }
             }
         }
 
@@ -335,7 +355,11 @@ namespace USBLibrary
 
                 // Packing with lpBuffer as user data pins the buffer. WriteFileEx itself uses the
                 // caller's lpOverlapped and completion routine, not this packed structure.
-                overlapped.Pack(new IOCompletionCallback(DeviceWriteControlIOCompletionCallback), lpBuffer);
+                if (packedWrite != null)
+                {
+                    Overlapped.Free(packedWrite);
+                }
+                packedWrite = overlapped.Pack(new IOCompletionCallback(DeviceWriteControlIOCompletionCallback), lpBuffer);
 
                 bool Result = WriteFileEx(hFile, lpBuffer, nNumberOfBytesToWrite, ref lpOverlapped, lpCompletionRoutine);
 
@@ -354,7 +378,11 @@ namespace USBLibrary
                 Overlapped overlapped = new Overlapped();
 
                 // Packing with lpBuffer as user data pins the buffer, as in unsafe_WriteFileEx.
-                overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), lpBuffer);
+                if (packedRead != null)
+                {
+                    Overlapped.Free(packedRead);
+                }
+                packedRead = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), lpBuffer);
 
                 bool Result = ReadFileEx(hFile, lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, lpCompletionRoutine);
 
@@ -371,7 +399,7 @@ namespace USBLibrary
             try
             {
                 StringBuilder strError = new StringBuilder(255);
-                int iError = GetLastError();
+                int iError = Marshal.GetLastWin32Error();
                 int iFlags = 0x1000;//FORMAT_MESSAGE_FROM_SYSTEM
 
                 // The text comes from the system message table in a language the system picks. It
@@ -395,11 +423,17 @@ namespace USBLibrary
             {
                 Overlapped overlapped = new Overlapped();
 
-                // The packed structure routes completion to DeviceReadControlIOCompletionCallback,
-                // which unpacks and frees it.
-                NativeOverlapped* AsyncReadOverlap = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), null);
+                // The packed structure pins readBytes while the read fills it. The handle is not bound
+                // to the thread pool, since ReadFileEx and WriteFileEx use it too, so
+                // DeviceReadControlIOCompletionCallback does not run, and the next read frees it.
+                if (packedRead != null)
+                {
+                    Overlapped.Free(packedRead);
+                }
+                NativeOverlapped* AsyncReadOverlap = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), readBytes);
+                packedRead = AsyncReadOverlap;
 
-                ReadFile(HidHandle, out readBytes, readFileLength, out NumberOfBytesRead, AsyncReadOverlap);
+                ReadFile(HidHandle, readBytes, readFileLength, out NumberOfBytesRead, AsyncReadOverlap);
             }
             catch (Exception)
             {
