@@ -68,7 +68,7 @@ namespace BelbeZa
 
         private void chkWriteLog_CheckedChanged(object sender, EventArgs e)
         {
-            Logger.WirteLog = chkWriteLog.Checked;
+            Logger.WriteLog = chkWriteLog.Checked;
         }
 
         private void btnUpgrade_Click(object sender, EventArgs e)
@@ -96,17 +96,17 @@ namespace BelbeZa
                 communication = new USB();
                 hostName = cmbDevices.Items.Count > 0 ? cmbDevices.Text : "";
             }
-            communication.FrimwareUpgradeProgress = Communication_Progress;
-            communication.FrimwareUpgradeCompleted = Communication_Completed;
+            communication.FirmwareUpgradeProgress = Communication_Progress;
+            communication.FirmwareUpgradeCompleted = Communication_Completed;
             runningThreadId = ++lastThreadId;
-            communication.UpgardeFirmware(hostName, runningThreadId, bytes.ToList());
+            communication.UpgradeFirmware(hostName, runningThreadId, bytes.ToList());
         }
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
             if (communication != null && runningThreadId != 0)
             {
-                communication.CancellOperation();
+                communication.CancelOperation();
             }
         }
 

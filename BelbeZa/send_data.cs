@@ -24,7 +24,7 @@ class send_data
     const byte DATA_PASS_THROUGH_TO_PANEL_CMD = 0x01;
     const string CCP_DATA_TRANSFER_ACK = "DT OK";
     const string CCP_DATA_TRANSFER_NACK = "DT NOK";
-    const string CCP_DATA_TRASNFER_WAIT = "DT WAIT";
+    const string CCP_DATA_TRANSFER_WAIT = "DT WAIT";
     const string MORE_DATA_TO_FOLLOW_CMD = "DTM";
     UpdateFirmware parent = null;
 

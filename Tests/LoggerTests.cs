@@ -14,9 +14,9 @@ namespace BelbeZa.Tests
             File.Delete(path);
             try
             {
-                Logger.WirteLog = true;
+                Logger.WriteLog = true;
                 Logger.LogMessageToFile("line one", false, "FWUP-test.txt");
-                Logger.WirteLog = false;
+                Logger.WriteLog = false;
                 Logger.LogMessageToFile("line two", false, "FWUP-test.txt");
                 Logger.LogMessageToFile("error line", new byte[] { 0x0A, 0xFF }, true, "FWUP-test.txt");
 
@@ -27,7 +27,7 @@ namespace BelbeZa.Tests
             }
             finally
             {
-                Logger.WirteLog = false;
+                Logger.WriteLog = false;
                 File.Delete(path);
             }
         }

@@ -48,7 +48,7 @@ namespace BelbeZa.Tests
             {
                 var upgrade = new Upgrade(new TCP(), "127.0.0.1", Upgrade.File(5000, 4));
                 Thread.Sleep(600);
-                upgrade.Communication.CancellOperation();
+                upgrade.Communication.CancelOperation();
 
                 Assert.Equal("Error: User Aborted", upgrade.Result());
                 Assert.True(panel.Image().Length < 5000);
@@ -57,7 +57,7 @@ namespace BelbeZa.Tests
                 // result is the next one.
                 UpdateFirmware.Delay = 0;
                 Thread.Sleep(500);
-                upgrade.Communication.UpgardeFirmware("127.0.0.1", 7, Upgrade.File(600, 4).ToList());
+                upgrade.Communication.UpgradeFirmware("127.0.0.1", 7, Upgrade.File(600, 4).ToList());
                 Assert.Equal("Success: Completed Successfully", upgrade.Result());
             }
             finally
@@ -104,7 +104,7 @@ namespace BelbeZa.Tests
             tcp.Data = Upgrade.File(600, 6).ToList();
             string error;
 
-            List<byte[]> packets = tcp.ParseFirmwareUpgardePackets(out error);
+            List<byte[]> packets = tcp.ParseFirmwareUpgradePackets(out error);
 
             Assert.Equal(new[] { 256, 256, 94 }, packets.Select(p => p.Length));
             Assert.All(packets.Take(2), p => Assert.Equal("DTM", Encoding.ASCII.GetString(p, 0, 3)));

@@ -54,7 +54,7 @@ namespace BelbeZa.Tests
             usb.Data = Enumerable.Range(0, 40).Select(i => (byte)i).ToList();
             string error;
 
-            List<byte[]> packets = usb.ParseFirmwareUpgardePackets(out error);
+            List<byte[]> packets = usb.ParseFirmwareUpgradePackets(out error);
 
             Assert.Equal(new[] { 15, 15, 10 }, packets.Select(p => p.Length));
             Assert.Equal(usb.Data, packets.SelectMany(p => p));

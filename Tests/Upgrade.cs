@@ -18,10 +18,10 @@ namespace BelbeZa.Tests
         public Upgrade(Communication communication, string hostName, byte[] file)
         {
             Communication = communication;
-            communication.FrimwareUpgradeCompleted = (threadId, message, type) =>
+            communication.FirmwareUpgradeCompleted = (threadId, message, type) =>
                 Results.Add(type + ": " + message);
-            communication.FrimwareUpgradeProgress = (threadId, progress, message) => Progress.Enqueue(progress);
-            communication.UpgardeFirmware(hostName, 7, file.ToList());
+            communication.FirmwareUpgradeProgress = (threadId, progress, message) => Progress.Enqueue(progress);
+            communication.UpgradeFirmware(hostName, 7, file.ToList());
         }
 
         public string Result()

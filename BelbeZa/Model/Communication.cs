@@ -31,13 +31,13 @@ namespace BelbeZa.Model
             None
         }
         /// <summary>
-        /// threadId is the value given to UpgardeFirmware, passed back so the caller can tell which
+        /// threadId is the value given to UpgradeFirmware, passed back so the caller can tell which
         /// upgrade is reporting.
         /// </summary>
         public delegate void TaskCompleted(int threadId, string message, MessageTypes msgType);
         public delegate void UpdateProgress(int threadId, int progress, string message);
-        public TaskCompleted FrimwareUpgradeCompleted;
-        public UpdateProgress FrimwareUpgradeProgress;
+        public TaskCompleted FirmwareUpgradeCompleted;
+        public UpdateProgress FirmwareUpgradeProgress;
         BackgroundWorker bw = new BackgroundWorker();
         OperationTypes OperationType = OperationTypes.None;
         public const byte DATA_PASS_THROUGH_TO_PANEL_CMD = 0x01;
@@ -71,7 +71,7 @@ namespace BelbeZa.Model
         string HostName = string.Empty;
         int ThreadID = -1;
         /// <summary>
-        /// IsInProgress is true only while Bw_DoWork runs. IsCancelled is set by CancellOperation
+        /// IsInProgress is true only while Bw_DoWork runs. IsCancelled is set by CancelOperation
         /// and cleared when the next upgrade starts.
         /// </summary>
         public bool IsInProgress;
@@ -95,7 +95,7 @@ namespace BelbeZa.Model
         /// the caller's list changes too. RunWorkerAsync throws InvalidOperationException if a
         /// previous upgrade is still running.
         /// </summary>
-        public void UpgardeFirmware(string hostName,int threadID,List<byte> data)
+        public void UpgradeFirmware(string hostName,int threadID,List<byte> data)
         {
             this.OperationType = OperationTypes.FirmwareUpgrade;
             this.Data = data;
@@ -110,16 +110,16 @@ namespace BelbeZa.Model
         /// The flag is seen by the send loop before the next packet. The panel is disconnected at
         /// once and "User Aborted" is reported as an Error, here only, not again by the worker.
         /// </summary>
-        public void CancellOperation()
+        public void CancelOperation()
         {
             if (this.IsInProgress)
             {
                 this.IsCancelled = true;
             }
             DisconnectPanel();
-            if (FrimwareUpgradeCompleted != null)
+            if (FirmwareUpgradeCompleted != null)
             {
-                FrimwareUpgradeCompleted(this.ThreadID, "User Aborted", MessageTypes.Error);
+                FirmwareUpgradeCompleted(this.ThreadID, "User Aborted", MessageTypes.Error);
             }
 
         }
@@ -130,15 +130,15 @@ namespace BelbeZa.Model
         /// </summary>
         void Bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (FrimwareUpgradeProgress != null)
+            if (FirmwareUpgradeProgress != null)
             {
-                FrimwareUpgradeProgress(this.ThreadID, e.ProgressPercentage, (string)e.UserState);
+                FirmwareUpgradeProgress(this.ThreadID, e.ProgressPercentage, (string)e.UserState);
             }
         }
 
         /// <summary>
         /// Order: parse packets, connect, enter boot mode, then send every packet. Whatever the
-        /// path, the finally block reports once, unless CancellOperation already has, and
+        /// path, the finally block reports once, unless CancelOperation already has, and
         /// disconnects.
         /// </summary>
         void Bw_DoWork(object sender, DoWorkEventArgs e)
@@ -159,7 +159,7 @@ namespace BelbeZa.Model
 
                             // With no packets nothing is connected, and msg keeps the parser's
                             // error for the finally block.
-                            List<byte[]> buffer = ParseFirmwareUpgardePackets(out msg);
+                            List<byte[]> buffer = ParseFirmwareUpgradePackets(out msg);
                             int count = buffer.Count;
                             if (buffer.Count > 0)
                             {
@@ -167,7 +167,7 @@ namespace BelbeZa.Model
                                 if (ConnectToPanel(this.HostName, out msg))
                                 {
                                     bw.ReportProgress(1, "Reconnecting the panel in boot mode");
-                                    if (RestrtInBootMode(out msg))
+                                    if (RestartInBootMode(out msg))
                                     {
                                         bool isError = false;
                                         int progress = 1;
@@ -293,11 +293,11 @@ namespace BelbeZa.Model
                 {
                     msg = "Failed to complete the operation";
                 }
-                if (FrimwareUpgradeCompleted != null && !IsCancelled)
+                if (FirmwareUpgradeCompleted != null && !IsCancelled)
                 {
                     // Raised directly on the worker thread, unlike progress, so UI handlers must
                     // marshal to the form themselves.
-                    FrimwareUpgradeCompleted(this.ThreadID, msg, IsSuccess == true ? MessageTypes.Success : MessageTypes.Error);
+                    FirmwareUpgradeCompleted(this.ThreadID, msg, IsSuccess == true ? MessageTypes.Success : MessageTypes.Error);
                 }
                 DisconnectPanel();
             }
@@ -321,8 +321,8 @@ namespace BelbeZa.Model
         }
 
         public abstract bool ConnectToPanel(string HostName, out string err);
-        public abstract bool RestrtInBootMode(out string err);
-        public abstract List<byte[]> ParseFirmwareUpgardePackets(out string erMsg);
+        public abstract bool RestartInBootMode(out string err);
+        public abstract List<byte[]> ParseFirmwareUpgradePackets(out string erMsg);
         public abstract bool DisconnectPanel();
         public abstract int SendData(List<byte> data);
         public abstract List<byte> ReceiveData();

@@ -6,12 +6,12 @@ namespace BelbeZa.Model
 {
     /// <summary>
     /// Appends lines to a file next to the executable. Error messages are always written; the
-    /// others only when WirteLog is true.
+    /// others only when WriteLog is true.
     /// </summary>
     public class Logger
     {
         public static int logIndex = 1;
-        public static bool WirteLog = false;
+        public static bool WriteLog = false;
         static StreamWriter logFile = null;
         /// <summary>
         /// The write lock serialises appends coming from the worker thread and the UI thread.
@@ -28,7 +28,7 @@ namespace BelbeZa.Model
             {
                 isLog = true;
             }
-            else if (!WirteLog)
+            else if (!WriteLog)
             {
                 isLog = false;
             }
@@ -54,7 +54,7 @@ namespace BelbeZa.Model
             {
                 isLog = true;
             }
-            else if (!WirteLog)
+            else if (!WriteLog)
             {
                 isLog = false;
             }
@@ -76,7 +76,7 @@ namespace BelbeZa.Model
             {
                 isLog = true;
             }
-            else if (!WirteLog)
+            else if (!WriteLog)
             {
                 isLog = false;
             }

@@ -75,9 +75,9 @@ namespace BelbeZa.Model
         /// plus "Go To Boot" with "Boot Ready". An exception leaves err empty, so the worker falls
         /// back to its generic failure text.
         /// </summary>
-        public override bool RestrtInBootMode(out string err)
+        public override bool RestartInBootMode(out string err)
         {
-            bool IsSucess = false;
+            bool IsSuccess = false;
             err = string.Empty;
             try
             {
@@ -94,7 +94,7 @@ namespace BelbeZa.Model
                     if (tmp.Contains(CCP_DATA_TRANSFER_ACK))
                     {
                         Logger.LogMessageToFile("Accepetd RDT and Sending Rebbot in Bootloader CMD", false, "FWUP.txt");
-                        CMD = GetCMDRestrtPanelInBootMode();
+                        CMD = GetCMDRestartPanelInBootMode();
                         SendData(CMD);
                         Response = ReceiveData();
                         if (Response.Count > 0)
@@ -103,7 +103,7 @@ namespace BelbeZa.Model
                             if (tmp.Contains(BOOT_APP_BOOT_READY_CMD))
                             {
                                 Logger.LogMessageToFile("Rebboted in Boot Mode", false, "FWUP.txt");
-                                IsSucess = true;
+                                IsSuccess = true;
                             }
                             else
                             {
@@ -128,9 +128,9 @@ namespace BelbeZa.Model
             }
             catch (Exception)
             {
-                IsSucess = false;
+                IsSuccess = false;
             }
-            return IsSucess;
+            return IsSuccess;
         }
 
         public override bool DisconnectPanel()
@@ -197,7 +197,7 @@ namespace BelbeZa.Model
         /// "RFP" is followed directly by "Go To Boot" and a zero byte, with no separator: 3 + 10 +
         /// 1 = 14 bytes before padding.
         /// </summary>
-        List<byte> GetCMDRestrtPanelInBootMode()
+        List<byte> GetCMDRestartPanelInBootMode()
         {
             List<byte> CMD = new List<byte>();
 
@@ -214,7 +214,7 @@ namespace BelbeZa.Model
         /// The rest goes in one final packet with no prefix. Example: 600 bytes gives 253, 253,
         /// then 94 unprefixed. When exactly 256 remain, 253 go with "DTM" and 3 go last.
         /// </summary>
-        public override List<byte[]> ParseFirmwareUpgardePackets(out string erMsg)
+        public override List<byte[]> ParseFirmwareUpgradePackets(out string erMsg)
         {
             List<byte[]> buffer = new List<byte[]>();
             erMsg = string.Empty;

@@ -59,13 +59,13 @@ namespace BelbeZa.Model
         /// A single step, unlike TCP: send "Go To Boot" with a zero terminator and expect "Boot
         /// Ready". A timeout exception returns false with err empty.
         /// </summary>
-        public override bool RestrtInBootMode(out string err)
+        public override bool RestartInBootMode(out string err)
         {
-            bool IsSucess = false;
+            bool IsSuccess = false;
             err = string.Empty;
             try
             {
-                List<byte> CMD = GetCMDRestrtPanelInBootMode();
+                List<byte> CMD = GetCMDRestartPanelInBootMode();
                 Logger.LogMessageToFile("Request to Restart Panel In BootMode ", false  );
                 SendData(CMD);
                 List<byte> Response = ReceiveData();
@@ -75,7 +75,7 @@ namespace BelbeZa.Model
                     if (tmp.Contains(BOOT_APP_BOOT_READY_CMD))
                     {
                         Logger.LogMessageToFile("Rebooted in Boot Mode", false  );
-                        IsSucess = true;
+                        IsSuccess = true;
                     }
                     else
                     {
@@ -89,12 +89,12 @@ namespace BelbeZa.Model
             }
             catch (Exception)
             {
-                IsSucess = false;
+                IsSuccess = false;
             }
-            return IsSucess;
+            return IsSuccess;
 
         }
-        List<byte> GetCMDRestrtPanelInBootMode()
+        List<byte> GetCMDRestartPanelInBootMode()
         {
             List<byte> CMD = new List<byte>();
 
@@ -119,7 +119,7 @@ namespace BelbeZa.Model
         /// Fixed 15-byte chunks with no continuation marker; the last chunk holds the remainder.
         /// For example, 40 bytes gives 15, 15 and 10.
         /// </summary>
-        public override List<byte[]> ParseFirmwareUpgardePackets(out string erMsg)
+        public override List<byte[]> ParseFirmwareUpgradePackets(out string erMsg)
         {
             List<byte[]> buffer = new List<byte[]>();
             erMsg = string.Empty;
