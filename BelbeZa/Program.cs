@@ -57,7 +57,7 @@ namespace BelbeZa
                     isValid = true;
                 }
             }
-            return isValid; ;
+            return isValid;
         }
 
         static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)

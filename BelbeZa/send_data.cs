@@ -57,7 +57,7 @@ class send_data
         // The serial number is parsed as decimal and its last four hex digits are kept. For
         // example, 70000 becomes 0x11170 and then "FACP-1170". Values below 4096 are padded with
         // zeros, so 291 becomes "FACP-0123".
-        string hexMAC = ((int)Convert.ToInt32(serialNumber)).ToString("X4");
+        string hexMAC = Convert.ToInt32(serialNumber).ToString("X4");
         
         return "FACP-" + hexMAC.Substring(hexMAC.Length - 4);
     }
@@ -198,15 +198,11 @@ class send_data
 
     public void Run(string IpAddress, ref Byte[] fileStreamBytes, String fileName)
     {
-        string s1, s2;
-        s1 = s2 = string.Empty; 
         //write this to the network stream
         Byte[] readBytes = new Byte[128];
         bool worked = false;
         try
         {
-            s1 = s2 = string.Empty;  //init
-
             BackgroundWorkerUpdateUIControls(5, "Connecting to CCP...");
             SetupCommPath(IpAddress);
             BackgroundWorkerUpdateUIControls(10, "Connection to CCP established");
@@ -230,7 +226,7 @@ class send_data
                 if (fileName.EndsWith(".lzsh"))
                 {
                   
-                    var command = ".lszh";
+                    var command = ".lzsh";
                     // The buffer is sized for the 10-byte "App Update" command followed by the
                     // image.
                     byte[] newbyteArray = new byte[fileStreamBytes.Length + BOOT_APP_CMD_LENGTH];
@@ -287,8 +283,6 @@ class send_data
 
     private bool panel_data_transfer(string dataType, Byte[] readBytes, Byte[] newfileStreamBytes)
     {
-        string s1, s2;
-        s1 = s2 = string.Empty;  //init
         int progressPercentage = 15;
         bool worked = false;
         byte[] cmdBuffer = { DATA_PASS_THROUGH_TO_PANEL_CMD };

@@ -181,7 +181,7 @@ namespace BelbeZa.Model
                                             // packets, i = 3 gives 0, which is raised to 1, and i
                                             // = 399 gives 99. The result is held in 1..99, so 100%
                                             // shows only as the success message.
-                                            progress = checked((int)(((i * 100) / ((int)count))));
+                                            progress = checked((i * 100) / count);
                                             if (progress <= 0)
                                             {
                                                 progress = 1;
@@ -338,10 +338,7 @@ namespace BelbeZa.Model
             {
                 foreach (byte b in ba)
                 {
-                    string tmp= string.Format("{0:X2}", b);
-                    tmp = tmp.Trim();
-                    tmp = tmp + " ";
-                    hex.Append(tmp);
+                    hex.AppendFormat("{0:X2} ", b);
                 }
                 return hex.ToString();
             }

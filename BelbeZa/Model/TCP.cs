@@ -188,8 +188,7 @@ namespace BelbeZa.Model
         /// RDT -request to data transfer
         List<byte> GetCMD_RequestToDataTransfer()
         {
-            // The first byte equals DATA_PASS_THROUGH_TO_PANEL_CMD.
-            return new List<byte>() { 0x01, 0x00 };
+            return new List<byte>() { DATA_PASS_THROUGH_TO_PANEL_CMD, 0x00 };
         }
         #endregion
         #region others
