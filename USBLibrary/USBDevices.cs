@@ -95,8 +95,7 @@ namespace USBLibrary
                     }
                 }
             }
-            uint outputReportLength = USB.myHIDP_CAPS.OutputReportByteLength;
-            return outputReportLength;
+            return USB.myHIDP_CAPS.OutputReportByteLength;
         }
 
         public string GetLastError()
@@ -129,8 +128,7 @@ namespace USBLibrary
             // Same rule as Write; the buffer is sized to exactly nNumberOfBytesToRead.
             readFinished = false;
             lpBuffer = new byte[nNumberOfBytesToRead];
-            bool returnValue = USB.unsafe_ReadFileEx(USB.HidHandle, ref lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, readDelegate);
-            return returnValue;
+            return USB.unsafe_ReadFileEx(USB.HidHandle, ref lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, readDelegate);
         }
 
         public event EventHandler<EventInfo> ReadCompletedEvent;
@@ -161,11 +159,10 @@ namespace USBLibrary
             int requiredSize = 0;
             devicePath = string.Empty;
             USB.unsafe_HidD_GetHidGuid();
-            IntPtr c = USB.unsafe_SetupDiGetClassDevs();
+            USB.unsafe_SetupDiGetClassDevs();
             memberIndex = 0;
             requiredSize = 0;
             value = 1;
-            int collectedDevices = 0;
             // Enumeration stops when SetupDiEnumDeviceInterfaces returns 0, which is also what
             // USBWINAPI returns on an exception.
             while (value != 0)
@@ -182,13 +179,11 @@ namespace USBLibrary
                     {
                         //this is the device we are looking for
                         deviceStrings.Add(USB.DevicePathName);
-                        collectedDevices++;
                     }
                 }
                 else
                 {
                     deviceStrings.Add(USB.DevicePathName);
-                    collectedDevices++;
                 }
                 memberIndex++;
 
@@ -247,7 +242,7 @@ namespace USBLibrary
             deviceCount = 0;
             devicePath = string.Empty;
             USB.unsafe_HidD_GetHidGuid();
-            IntPtr c = USB.unsafe_SetupDiGetClassDevs();
+            USB.unsafe_SetupDiGetClassDevs();
             lastResult = -1;
             memberIndex = 0;
             requiredSize = 0;
@@ -294,7 +289,6 @@ namespace USBLibrary
                     int preparsedDataPointer = 0;
                     USB.unsafe_HidD_GetPreparsedData(USB.HidHandle, ref preparsedDataPointer);
                     USB.unsafe_HidP_GetCaps(preparsedDataPointer);
-                    uint outputReportLength = USB.myHIDP_CAPS.OutputReportByteLength;
                     break;
                 }
                 ++memberIndex;
@@ -302,8 +296,7 @@ namespace USBLibrary
             connectionState = returnValue;
             // Connect can return false while Connected is true, because the result also needs the
             // last enumerate and last detail calls to have returned exactly 1.
-            bool finalResult = returnValue & ((lastResult == 1) && (value == 1));
-            return finalResult;
+            return returnValue & ((lastResult == 1) && (value == 1));
         }
 
         public uint SleepEx(uint Milliseconds, bool Alertable)

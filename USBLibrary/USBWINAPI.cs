@@ -255,10 +255,9 @@ namespace USBLibrary
                 mySP_DEVICE_INTERFACE_DATA = new SP_DEVICE_INTERFACE_DATA();
 
                 // SetupAPI rejects the call unless cbSize equals the marshalled structure size.
-                mySP_DEVICE_INTERFACE_DATA.cbSize = (int)Marshal.SizeOf(mySP_DEVICE_INTERFACE_DATA);
+                mySP_DEVICE_INTERFACE_DATA.cbSize = Marshal.SizeOf(mySP_DEVICE_INTERFACE_DATA);
 
-                int result = SetupDiEnumDeviceInterfaces(hDevInfo, 0, ref MYGUID, memberIndex, ref mySP_DEVICE_INTERFACE_DATA);
-                return result;
+                return SetupDiEnumDeviceInterfaces(hDevInfo, 0, ref MYGUID, memberIndex, ref mySP_DEVICE_INTERFACE_DATA);
             }
             catch (Exception)
             {
@@ -273,8 +272,7 @@ namespace USBLibrary
             {
                 // With a null buffer and size 0 this is the sizing call: it fails by design and
                 // only fills RequiredSize for the next call.
-                int Result = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, null, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
-                return Result;
+                return SetupDiGetDeviceInterfaceDetail(hDevInfo, ref mySP_DEVICE_INTERFACE_DATA, null, DeviceInterfaceDetailDataSize, ref RequiredSize, null);
             }
             catch (Exception)
             {
@@ -361,9 +359,7 @@ namespace USBLibrary
                 }
                 packedWrite = overlapped.Pack(new IOCompletionCallback(DeviceWriteControlIOCompletionCallback), lpBuffer);
 
-                bool Result = WriteFileEx(hFile, lpBuffer, nNumberOfBytesToWrite, ref lpOverlapped, lpCompletionRoutine);
-
-                return Result;
+                return WriteFileEx(hFile, lpBuffer, nNumberOfBytesToWrite, ref lpOverlapped, lpCompletionRoutine);
             }
             catch (Exception)
             {
@@ -384,9 +380,7 @@ namespace USBLibrary
                 }
                 packedRead = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), lpBuffer);
 
-                bool Result = ReadFileEx(hFile, lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, lpCompletionRoutine);
-
-                return Result;
+                return ReadFileEx(hFile, lpBuffer, nNumberOfBytesToRead, ref lpOverlapped, lpCompletionRoutine);
             }
             catch (Exception)
             {
@@ -430,10 +424,9 @@ namespace USBLibrary
                 {
                     Overlapped.Free(packedRead);
                 }
-                NativeOverlapped* AsyncReadOverlap = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), readBytes);
-                packedRead = AsyncReadOverlap;
+                packedRead = overlapped.Pack(new IOCompletionCallback(DeviceReadControlIOCompletionCallback), readBytes);
 
-                ReadFile(HidHandle, readBytes, readFileLength, out NumberOfBytesRead, AsyncReadOverlap);
+                ReadFile(HidHandle, readBytes, readFileLength, out NumberOfBytesRead, packedRead);
             }
             catch (Exception)
             {
