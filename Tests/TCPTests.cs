@@ -110,7 +110,7 @@ namespace BelbeZa.Tests
             Assert.All(packets.Take(2), p => Assert.Equal("DTM", Encoding.ASCII.GetString(p, 0, 3)));
             Assert.Equal(tcp.Data, packets.Take(2).SelectMany(p => p.Skip(3)).Concat(packets[2]));
             Assert.True(tcp.ConnectToPanel("127.0.0.1", out error));
-            var frame = new List<byte> { 0x01, 0x00 };
+            var frame = new List<byte> { Communication.DATA_PASS_THROUGH_TO_PANEL_CMD, 0x00 };
             tcp.SendData(frame);
             Assert.Equal(256, frame.Count);
             Assert.Contains("DT OK", Encoding.ASCII.GetString(tcp.ReceiveData().ToArray()));

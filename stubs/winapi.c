@@ -1,5 +1,5 @@
 /* Stand-in for the Windows that BelbeZa is made for, a host these machines lack: the hid.dll,
- * setupapi.dll and kernel32.dll entry points that USBWINAPI imports and a job reaches, with two
+ * setupapi.dll and kernel32.dll entry points that USBWINAPI imports and the program calls, with two
  * HID interfaces, one of another vendor and the panel of panel.c, whose input and output reports
  * are 17 bytes (report id, length byte, 15 data bytes). A written report goes to the panel; a
  * read returns the panel's answer to the last report as [0x00][text]. Completion routines are
